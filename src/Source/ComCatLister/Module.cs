@@ -81,7 +81,7 @@ internal unsafe partial class Module
     [DllImport("OLE32", CallingConvention = CallingConvention.Winapi, SetLastError = true, PreserveSig = true)]
     public static extern int CoInitialize(void* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void NativeEntry();
 
@@ -97,6 +97,8 @@ internal unsafe partial class Module
         h->m_hr = hr;
         return h;
     }
+
+    public static void ThrowAtlException(int hr) => Marshal.ThrowExceptionForHR(hr);
 
     public static int InitCriticalSection(CComCriticalSection* h)
     {
