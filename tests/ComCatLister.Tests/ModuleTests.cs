@@ -78,6 +78,14 @@ public unsafe class ModuleTests
     }
 
     [Fact]
+    public void PointerSwapKeepsWholePointers()
+    {
+        void* old = (void*)Marshal.AllocHGlobal(1), next = (void*)Marshal.AllocHGlobal(1), slot = old;
+        Assert.True(Module.InterlockedExchangePointer(&slot, next) == old);
+        Assert.True(slot == next);
+    }
+
+    [Fact]
     public void StringBufferReadsAndFrees()
     {
         StringBuffer buffer;

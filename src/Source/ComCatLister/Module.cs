@@ -85,7 +85,7 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     public static extern void NativeEntry();
 
-    public static void* InterlockedExchangePointer(void** pp, void* pNew) => (void*)InterlockedExchange((int*)pp, (int)pNew);
+    public static void* InterlockedExchangePointer(void** pp, void* pNew) => (void*)System.Threading.Interlocked.Exchange(ref *(nint*)pp, (nint)pNew);
 
     public static uint GetConversionAcp() => 3u;
 
