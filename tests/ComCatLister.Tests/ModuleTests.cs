@@ -78,14 +78,6 @@ public unsafe class ModuleTests
     }
 
     [Fact]
-    public void PointerSwapKeepsWholePointers()
-    {
-        void* old = (void*)Marshal.AllocHGlobal(1), next = (void*)Marshal.AllocHGlobal(1), slot = old;
-        Assert.True(Module.InterlockedExchangePointer(&slot, next) == old);
-        Assert.True(slot == next);
-    }
-
-    [Fact]
     public void StringBufferReadsAndFrees()
     {
         StringBuffer buffer;
@@ -97,5 +89,13 @@ public unsafe class ModuleTests
         Module.DestroyStringBuffer(&buffer);
         Assert.True(buffer.m_pszData == null);
         Assert.Equal(0, buffer.m_nDataLength + buffer.m_nAllocLength);
+    }
+
+    [Fact]
+    public void PointerSwapKeepsWholePointers()
+    {
+        void* old = (void*)Marshal.AllocHGlobal(1), next = (void*)Marshal.AllocHGlobal(1), slot = old;
+        Assert.True(Module.InterlockedExchangePointer(&slot, next) == old);
+        Assert.True(slot == next);
     }
 }
