@@ -102,16 +102,16 @@ internal unsafe partial class Module
 
     public static int InitCriticalSection(CComCriticalSection* h)
     {
-        int a = 0;
+        int hr = 0;
         try
         {
             InitializeCriticalSection((_RTL_CRITICAL_SECTION*)h);
         }
         catch
         {
-            var hr = Marshal.GetExceptionCode() == unchecked((int)0xC0000017) ? unchecked((int)0x8007000E) : unchecked((int)0x80004005); a = hr;
+            hr = Marshal.GetExceptionCode() == unchecked((int)0xC0000017) ? unchecked((int)0x8007000E) : unchecked((int)0x80004005);
         }
-        return a;
+        return hr;
     }
 
     public static int TermCriticalSection(CComCriticalSection* h)
