@@ -151,9 +151,10 @@ internal unsafe partial class Module
     public static CComVariant* CopyConstructVariant(CComVariant* h, CComVariant* varSrc)
     {
         h->vt = 0;
-        if (VariantCopy((tagVARIANT*)h, (tagVARIANT*)varSrc) is int a && a < 0)
+        int hr = VariantCopy((tagVARIANT*)h, (tagVARIANT*)varSrc);
+        if (hr < 0)
         {
-            h->vt = 10; h->scode = a;
+            h->vt = (ushort)VarEnum.VT_ERROR; h->scode = hr;
         }
         return h;
     }
@@ -162,9 +163,10 @@ internal unsafe partial class Module
 
     public static void InternalCopyVariant(CComVariant* h, tagVARIANT* pSrc)
     {
-        if (VariantCopy((tagVARIANT*)h, pSrc) is int a && a < 0)
+        int hr = VariantCopy((tagVARIANT*)h, pSrc);
+        if (hr < 0)
         {
-            h->vt = 10; h->scode = a;
+            h->vt = (ushort)VarEnum.VT_ERROR; h->scode = hr;
         }
     }
 
