@@ -124,14 +124,14 @@ internal unsafe partial class Module
     [SpecialName]
     public static CComBSTR* CopyConstructBstr(CComBSTR* h, CComBSTR* src)
     {
-        ushort* a;
+        ushort* copy;
         var str = src->m_str;
         if (str == null)
-            a = null;
+            copy = null;
         else
-            a = SysAllocStringByteLen((sbyte*)str, SysStringByteLen(str));
-        h->m_str = a;
-        if (src->m_str != null && a == null)
+            copy = SysAllocStringByteLen((sbyte*)str, SysStringByteLen(str));
+        h->m_str = copy;
+        if (src->m_str != null && copy == null)
             ThrowAtlException(unchecked((int)0x8007000E));
         return h;
     }
@@ -174,7 +174,7 @@ internal unsafe partial class Module
     public static CHandle* MoveConstructHandle(CHandle* h, CHandle* source)
     {
         h->m_h = null;
-        var a = source->m_h; source->m_h = null; h->m_h = a;
+        var handle = source->m_h; source->m_h = null; h->m_h = handle;
         return h;
     }
 
@@ -182,7 +182,7 @@ internal unsafe partial class Module
 
     public static void* DetachHandle(CHandle* h)
     {
-        var a = h->m_h; h->m_h = null; return a;
+        var handle = h->m_h; h->m_h = null; return handle;
     }
 
     public static void TermWinModule(_ATL_WIN_MODULE70* h)
@@ -199,13 +199,13 @@ internal unsafe partial class Module
     [SpecialName]
     public static CRegKey* MoveConstructRegKey(CRegKey* h, CRegKey* key)
     {
-        h->m_hKey = null; var a = key->m_hKey; key->m_hKey = null; h->m_hKey = a;
+        h->m_hKey = null; var hKey = key->m_hKey; key->m_hKey = null; h->m_hKey = hKey;
         return h;
     }
 
     public static HKEY__* DetachRegKey(CRegKey* h)
     {
-        var a = h->m_hKey; h->m_hKey = null; return a;
+        var hKey = h->m_hKey; h->m_hKey = null; return hKey;
     }
 
     public static void AttachRegKey(CRegKey* h, HKEY__* hKey) => h->m_hKey = hKey;
